@@ -110,7 +110,7 @@ namespace PrilaLio.Launcher
         private LauncherSite _site;
         private bool _siteLoaded;
         /// <summary>
-        /// Null means the status is unknown; the canvas then shows the neutral state.
+        /// Null means the status is unknown; the canvas then shows the Checking state.
         /// </summary>
         private bool? _serverOnline;
         private bool _checkingServer;
@@ -652,8 +652,8 @@ namespace PrilaLio.Launcher
         private void OnSiteLoaded()
         {
             _canvas.SetSite(_site);
-            // Shows neutral until the first check returns.
-            _canvas.Server = HasServer ? ServerState.Neutral : ServerState.Hidden;
+            // Shows Checking until the first check returns.
+            _canvas.Server = HasServer ? ServerState.Checking : ServerState.Hidden;
         }
 
         private void OnServerStatusChanged()
@@ -661,7 +661,7 @@ namespace PrilaLio.Launcher
             if (!HasServer) { _canvas.Server = ServerState.Hidden; return; }
             _canvas.Server = _serverOnline == true ? ServerState.Online
                 : _serverOnline == false ? ServerState.Offline
-                : ServerState.Neutral;
+                : ServerState.Checking;
         }
 
         internal IReadOnlyList<LiveItem> Lives { get { return _lives; } }

@@ -181,4 +181,22 @@ namespace PrilaLio.Launcher.Core
         }
     }
 
+    [DataContract]
+    public sealed class ManifestFile
+    {
+        [DataMember(Name = "path", Order = 0)] public string Path { get; set; }
+        [DataMember(Name = "sha256", Order = 1)] public string Sha256 { get; set; }
+        [DataMember(Name = "size", Order = 2)] public long Size { get; set; }
+        /// <summary>Tamanho do blob .gz; é a base da barra de progresso.</summary>
+        [DataMember(Name = "gzSize", Order = 3)] public long GzSize { get; set; }
+        [DataMember(Name = "mode", Order = 4)] public UpdateMode Mode { get; set; }
+    }
+
+    /// <summary>O próprio launcher: seu blob tem o nome do SHA, como os arquivos.</summary>
+    [DataContract]
+    public sealed class LauncherInfo
+    {
+        [DataMember(Name = "sha256", Order = 0)] public string Sha256 { get; set; }
+        [DataMember(Name = "size", Order = 1)] public long Size { get; set; }
+    }
 }

@@ -128,7 +128,7 @@ namespace PrilaLio.Launcher.Ui
         /// </summary>
         bool _verifyEnabled = true;
         /// <summary>
-        /// While `Checking` the indicator reads "Verificando..." in muted colour; `Unknown` hides
+        /// While `Checking` the indicator reads "Verificando..." in muted colour; `Hidden` hides
         /// it entirely.
         /// </summary>
         ServerState _server = ServerState.Checking;
@@ -930,7 +930,7 @@ namespace PrilaLio.Launcher.Ui
 
             // States other than `Online` and `Offline`, such as `Checking`, share the muted dot
             // and the "Verificando..." label.
-            if (_server != ServerState.Unknown)
+            if (_server != ServerState.Hidden)
             {
                 Color dot = _server == ServerState.Online ? Theme.Green : _server == ServerState.Offline ? Theme.Red : Theme.Muted;
                 string text = _server == ServerState.Online ? "Servidor online" : _server == ServerState.Offline ? "Servidor offline" : "Verificando...";
