@@ -117,6 +117,29 @@ namespace PrilaLio.Launcher.Tests
         }
 
         [Fact]
+        public void Window_minimizes_from_the_top_bar_where_a_drag_press_is_harmless()
+        {
+            using (var game = new Game())
+            {
+                LauncherIni ini = game.Ini();
+                using (HttpClient http = Net.CreateClient(ini.Pins))
+                using (MainForm form = Form(game, http, ini))
+                {
+                    var canvas = Game.Field<LauncherCanvas>(form, "_canvas");
+                    Game.Run(form, () =>
+                    {
+                        if (!canvas.RetryVisible) return false;
+                        Game.Call(canvas, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 300, 10, 0));
+                        Game.Call(canvas, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 906, 16, 0));
+                        Game.Call(canvas, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 906, 16, 0));
+                        return true;
+                    });
+                    Assert.Equal(FormWindowState.Minimized, form.WindowState);
+                }
+            }
+        }
+
+        [Fact]
         public void Self_update_swaps_in_a_verified_launcher_and_keeps_the_old_one_until_the_next_start()
         {
             using (var game = new Game())

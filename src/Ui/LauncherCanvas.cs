@@ -605,8 +605,13 @@ namespace PrilaLio.Launcher.Ui
                 if (_maximized) return;  // maximizada não arrasta
                 Form form = FindForm();
                 // Releasing capture first lets the form take the simulated caption press and run
-                // the normal move loop.
-                if (form != null) { ReleaseCapture(); SendMessage(form.Handle, WmNcLButtonDown, new IntPtr(HtCaption), IntPtr.Zero); }
+                // the normal move loop. Without user32 (outside Windows) the window just stays put.
+                if (form != null)
+                {
+                    try { ReleaseCapture(); SendMessage(form.Handle, WmNcLButtonDown, new IntPtr(HtCaption), IntPtr.Zero); }
+                    catch (EntryPointNotFoundException) { }
+                    catch (DllNotFoundException) { }
+                }
                 return;
             }
             // Clique fora do painel de configurações fecha.
