@@ -16,4 +16,6 @@ python3 stubs/server.py --client run/client --launcher "${PUBLISH:-run/game/Norv
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
 until (exec 3<>/dev/tcp/127.0.0.1/8443) 2>/dev/null; do kill -0 $server; sleep 0.3; done
-if [ -n "${DISPLAY:-}" ]; then mono run/game/NorviNex.exe; else xvfb-run -a mono run/game/NorviNex.exe; fi
+# A self-update restarts the launcher as a new process: the server stays up until that one ends too.
+run='mono run/game/NorviNex.exe; while pgrep -f "^[^ ]*mono[^ ]* [^ ]*run/game/NorviNex[.]exe" >/dev/null; do sleep 1; done'
+if [ -n "${DISPLAY:-}" ]; then bash -c "$run"; else xvfb-run -a bash -c "$run"; fi

@@ -673,6 +673,9 @@ namespace PrilaLio.Launcher.Ui
                     g.SmoothingMode = SmoothingMode.None;
                     g.DrawRectangle(pen, 0, 0, Width - 1, Height - 1);
                 }
+                // Mono copies its paint buffer to the screen without flushing it first, which
+                // would leave the previous frame on screen until the next input.
+                g.Flush();
             }
             catch (Exception) { }
         }
