@@ -1,8 +1,10 @@
 /*
  * Fetches the lives list through Net.GetSmall with a 15-second limit and a 262144-byte cap, then
- * parses it into LiveList, as SiteInfo does for the site info.
+ * parses it into LiveList. An oversized or unreadable list gives null; a network failure is thrown,
+ * so MainForm keeps the lives it has until the next round.
  */
 using System;
+using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 using PrilaLio.Launcher.Core;
@@ -20,7 +22,7 @@ namespace PrilaLio.Launcher
                 byte[] body = await Net.GetSmall(http, uri, SiteInfo.Timeout, MaxBytes).ConfigureAwait(false);
                 return body == null ? null : LiveList.Parse(body);
             }
-            catch (Exception) { return null; }
+            catch (InvalidDataException) { return null; }
         }
     }
 }

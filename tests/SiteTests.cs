@@ -40,7 +40,19 @@ namespace PrilaLio.Launcher.Tests
                 using (var form = new MainForm(game.Root, game.Exe, ini, http, false))
                 {
                     var canvas = Game.Field<LauncherCanvas>(form, "_canvas");
-                    Game.Run(form, () => canvas.Server == ServerState.Online && canvas.LiveCount == 3);
+                    // Depois, uma rodada de lives que falha na rede não apaga a lista.
+                    System.Threading.Tasks.Task refresh = null;
+                    Game.Run(form, () =>
+                    {
+                        if (refresh == null && canvas.Server == ServerState.Online && canvas.LiveCount == 3)
+                        {
+                            byte[] gone;
+                            game.Server.Files.TryRemove("lives.json", out gone);
+                            refresh = (System.Threading.Tasks.Task)Game.Call(form, "RefreshLives");
+                        }
+                        return refresh != null && refresh.IsCompleted;
+                    });
+                    Assert.Equal(3, form.Lives.Count);
                     Assert.Equal(new[] { "Um", "Dois" }, form.SiteData.News.Select(n => n.Title));
                     Assert.Equal(new DateTime(2026, 12, 10), form.SiteData.News[0].Date);
                     Assert.Null(form.SiteData.News[1].Date);
