@@ -72,6 +72,15 @@ namespace PrilaLio.Launcher.Tests
             return o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, args);
         }
 
+        // Mono's WindowsFormsSynchronizationContext posts to the first thread that made a control, so
+        // each UI thread gets this one: awaits in the form go on on that thread, as in the program.
+        private sealed class UiContext : SynchronizationContext
+        {
+            private readonly Control _marshal = new Control();
+            public UiContext() { _marshal.CreateControl(); }
+            public override void Post(SendOrPostCallback d, object state) { _marshal.BeginInvoke(d, state); }
+        }
+
         /// <summary>
         /// Shows the form on its own UI thread and runs check on that thread every 100 ms until it
         /// returns true (or 30 s pass), then closes the form.
@@ -81,6 +90,7 @@ namespace PrilaLio.Launcher.Tests
             bool ok = false;
             var ui = new Thread(() =>
             {
+                SynchronizationContext.SetSynchronizationContext(new UiContext());
                 var timer = new System.Windows.Forms.Timer { Interval = 100 };
                 DateTime end = DateTime.UtcNow.AddSeconds(30);
                 timer.Tick += delegate
@@ -93,8 +103,9 @@ namespace PrilaLio.Launcher.Tests
                 Application.Run(form);
             });
             ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
             ui.Start();
-            ui.Join();
+            Assert.True(ui.Join(TimeSpan.FromSeconds(60)), "window did not close");
             Assert.True(ok, "condition not reached in 30 s");
         }
 
