@@ -9,6 +9,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using PrilaLio.Launcher.Core;
 using PrilaLio.Launcher.Lives;
@@ -41,14 +42,14 @@ namespace PrilaLio.Launcher.Tests
                 {
                     var canvas = Game.Field<LauncherCanvas>(form, "_canvas");
                     // Depois, uma rodada de lives que falha na rede não apaga a lista.
-                    System.Threading.Tasks.Task refresh = null;
+                    Task refresh = null;
                     Game.Run(form, () =>
                     {
                         if (refresh == null && canvas.Server == ServerState.Online && canvas.LiveCount == 3)
                         {
                             byte[] gone;
                             game.Server.Files.TryRemove("lives.json", out gone);
-                            refresh = (System.Threading.Tasks.Task)Game.Call(form, "RefreshLives");
+                            refresh = (Task)Game.Call(form, "RefreshLives");
                         }
                         return refresh != null && refresh.IsCompleted;
                     });
