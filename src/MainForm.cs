@@ -172,7 +172,7 @@ namespace PrilaLio.Launcher
             DoubleBuffered = true;
             BackColor = Theme.Background;
             Font = Theme.Normal;
-            ClientSize = new Size(960, 552);
+            ClientSize = new Size(LauncherCanvas.W, LauncherCanvas.H);
             // If the icon cannot be extracted, the form keeps its default icon.
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); }
             catch (ArgumentException) { }
@@ -187,8 +187,8 @@ namespace PrilaLio.Launcher
             _canvas.Resolution.Items.AddRange(GameOptions.Resolutions.Select(r => (object)r.Replace("x", " x ")).ToArray());
             _canvas.Language.Items.AddRange(LanguageLabels.Cast<object>().ToArray());
             // Each combo box change saves only its own registry value name.
-            _canvas.Resolution.SelectedIndexChanged += delegate { OptionChanged("Resolution"); };
-            _canvas.Language.SelectedIndexChanged += delegate { OptionChanged("LangSelection"); };
+            _canvas.Resolution.SelectedIndexChanged += delegate { OptionChanged(RegistryOptions.ResolutionName); };
+            _canvas.Language.SelectedIndexChanged += delegate { OptionChanged(RegistryOptions.LanguageName); };
             ResumeLayout(false);
         }
 
@@ -272,7 +272,7 @@ namespace PrilaLio.Launcher
                     case Hit.Play: if (_canvas.PlayEnabled) await Play(); break;
                     // WindowMode saves only its own value. Sound passes null, which makes
                     // OptionChanged save the whole RegistryOptions.SoundNames set.
-                    case Hit.WindowMode: _canvas.WindowMode = !_canvas.WindowMode; OptionChanged("WindowMode"); break;
+                    case Hit.WindowMode: _canvas.WindowMode = !_canvas.WindowMode; OptionChanged(RegistryOptions.WindowModeName); break;
                     case Hit.Sound: _canvas.Sound = !_canvas.Sound; OptionChanged(null); break;
                     // The checkbox is flipped first and DepChanged writes it; if the write fails,
                     // DepChanged flips it back.
@@ -531,7 +531,7 @@ namespace PrilaLio.Launcher
             DirectoryInfo parent = Directory.GetParent(_root);
             // Looks for Main.exe in the parent folder to warn that the launcher may be in the
             // wrong folder.
-            bool playerUp = parent != null && File.Exists(Path.Combine(parent.FullName, "Main.exe"));
+            bool playerUp = parent != null && File.Exists(GameProcess.MainPath(parent.FullName));
 
             string text = "Esta pasta não tem o Main.exe:" + Environment.NewLine + _root + Environment.NewLine + Environment.NewLine;
             if (playerUp)
@@ -753,7 +753,6 @@ namespace PrilaLio.Launcher
         }
 
         private void RestoreNormalSize()
-        
         {
             if (_normalBounds.HasValue)
             {
@@ -763,7 +762,7 @@ namespace PrilaLio.Launcher
             }
             // The client size is reset to 960 x 552 even when nothing was maximized, matching
             // BuildLayout.
-            ClientSize = new Size(960, 552);
+            ClientSize = new Size(LauncherCanvas.W, LauncherCanvas.H);
             _canvas.Maximized = false;
         }
 
