@@ -103,8 +103,8 @@ namespace PrilaLio.Launcher
 
         public static void Restart(string exe, string root)
         {
-            // Same string as Program.UpdatedArg, with the install root as working directory.
-            var psi = new ProcessStartInfo(exe, "--atualizado");
+            // The install root is the working directory.
+            var psi = new ProcessStartInfo(exe, Program.UpdatedArg);
             psi.WorkingDirectory = root;
             psi.UseShellExecute = false;
             // The process handle is released at once; nothing waits for the new instance.

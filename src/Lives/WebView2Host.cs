@@ -200,7 +200,7 @@ namespace PrilaLio.Launcher.Lives
                 default:               return null;
             }
 
-            byte[] bytes = ReadResource(ResPrefix + arch + ".WebView2Loader.dll");
+            byte[] bytes = ReadResource(ResPrefix + arch + "." + LoaderFile);
             if (bytes == null) return null;
 
             string hash = Sha256Hex(bytes);
