@@ -141,17 +141,15 @@ namespace PrilaLio.Launcher.Core
         /// </summary>
         public static bool IsSafe(string path)
         {
-            if (string.IsNullOrEmpty(path)) return false;
-            string p = path; // nunca normaliza nem decodifica
+            if (string.IsNullOrEmpty(path)) return false; // nunca normaliza nem decodifica
             // Backslash and colon are rejected outright rather than treated as separators.
-            if (p.IndexOf('\\') >= 0 || p.IndexOf(':') >= 0) return false;
+            if (path.IndexOf('\\') >= 0 || path.IndexOf(':') >= 0) return false;
             // Rejects control characters below 0x20, such as tab and newline.
-            foreach (char c in p) if (c < 0x20) return false;
+            foreach (char c in path) if (c < 0x20) return false;
 
             // Split keeps empty segments, so a leading '/', a trailing '/' or '//' produces an
             // empty segment that fails the length check.
-            string[] segs = p.Split(new char[] { '/' });
-            foreach (string s in segs)
+            foreach (string s in path.Split('/'))
             {
                 if (!IsSafeSegment(s)) return false;
             }
