@@ -1,5 +1,5 @@
 /*
- * Job 1: the configuration Program.Main picks, from a stamp at the end of the executable or from
+ * The configuration Program.Main picks, from a stamp at the end of the executable or from
  * launcher.ini, and the rules of both forms.
  */
 using System;

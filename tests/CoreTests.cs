@@ -1,6 +1,6 @@
 /*
- * Jobs 3 and 4 (planning against the hash cache) and the rules the update rests on: manifest
- * validation, path safety, hashes, the hash cache file, pins and bounded reads.
+ * Planning against the hash cache, for a full install and a full verify, and the rules the update
+ * rests on: manifest validation, path safety, hashes, the hash cache file, pins and bounded reads.
  */
 using System;
 using System.Collections.Generic;

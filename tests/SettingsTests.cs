@@ -1,6 +1,6 @@
 /*
- * Jobs 7 and 8: game options and the DEP exception in the current user's registry, through
- * RegistryOptions and RegistryDep, and the conversion and token rules beneath them.
+ * Game options and the DEP exception in the current user's registry, through RegistryOptions and
+ * RegistryDep, and the conversion and token rules beneath them.
  */
 using System.Collections.Generic;
 using Microsoft.Win32;

@@ -1,6 +1,6 @@
 /*
- * Jobs 9, 10 and 11: site info, server status and lives as MainForm loads them after start, the
- * Lives tab's fallback panel and page messages, and the parsing rules beneath them.
+ * Site info, server status and lives as MainForm loads them after start, the Lives tab's fallback
+ * panel and page messages, and the parsing rules beneath them.
  */
 using System;
 using System.Collections.Generic;

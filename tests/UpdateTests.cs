@@ -1,6 +1,6 @@
 /*
- * Jobs 2, 5 and 6 through the launcher's own classes: MainForm's update pass against an HTTPS
- * server reached through the configured pin, SelfUpdate.Apply over HttpBlobSource, and Play.
+ * MainForm's update pass against an HTTPS server reached through the configured pin,
+ * SelfUpdate.Apply over HttpBlobSource, and Play, all through the launcher's own classes.
  */
 using System;
 using System.Diagnostics;
